@@ -57,10 +57,10 @@ namespace MelviRix.Log
         {
             this.message = message;
 
-            // Date and time are read by separate DateTime.Now calls, so an entry made across
-            // midnight can carry the next day's date with the previous day's time.
-            this.logDate = DateTime.Now.ToString("yyyy-MM-dd");
-            this.logTime = DateTime.Now.ToString("HH:mm:ss.fff");
+            // Date and time come from one reading of the clock.
+            DateTime now = DateTime.Now;
+            this.logDate = now.ToString("yyyy-MM-dd");
+            this.logTime = now.ToString("HH:mm:ss.fff");
 
             // Defaults to "I" so any value outside the five enum members still yields a letter.
             type = "I";
@@ -113,7 +113,7 @@ namespace MelviRix.Log
             {
                 // Empty when the call site was skipped in a release build or the frame had no
                 // symbol info.
-                if (fileName != "")
+                if (!string.IsNullOrEmpty(fileName))
                 {
                     msg += string.Format(" => File: {0}, line: {1}", fileName, lineNo);
                 }
@@ -123,8 +123,9 @@ namespace MelviRix.Log
         }
 
         /// <summary>
-        /// Frame 3 assumes a fixed depth of callers above this method when the entry is built;
-        /// inlining or a different call path shifts which frame is read.
+        /// Reads the first frame from 3 on (above this method, the constructor and
+        /// LogWriter.WriteToLog) whose method is not LogWriter's own, so calls through
+        /// WriteToLog(Exception) or WriteDebugLog report their caller too.
         /// </summary>
         [Conditional("DEBUG")]
         private void GetCodeLineAndFileName(ref String fileName, ref int lineNo)
@@ -132,8 +133,10 @@ namespace MelviRix.Log
             // 라인번호, 화일이름 불러오기
             StackTrace st = new StackTrace(true);
             StackFrame sf = st.GetFrame(3);
+            for (int i = 4; sf.GetMethod().DeclaringType == typeof(LogWriter); i++) sf = st.GetFrame(i);
             
-            // GetFileName returns null when no debug symbols are available.
+            // GetFileName returns null when no debug symbols are available; GetMessage then leaves
+            // the call site off.
             fileName = sf.GetFileName();
             lineNo = sf.GetFileLineNumber();
         }

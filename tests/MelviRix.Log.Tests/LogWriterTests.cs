@@ -115,6 +115,7 @@ namespace MelviRix.Log.Tests
         public void WriteToLog_Exception_WritesMessageAndStackTraceAsErrors()
         {
             string file = UseNewFolder() + Today + "_Log.txt";
+            string thisFile = new StackFrame(true).GetFileName();
             Exception caught = null;
 
             try
@@ -129,8 +130,8 @@ namespace MelviRix.Log.Tests
             LogWriter.Instance.Flush();
 
             string[] lines = WaitForLine(file, caught.StackTrace);
-            Assert.Contains(lines, l => l.Contains("\tE\tboom"));
-            Assert.Contains(lines, l => l.Contains("\tE\t" + caught.StackTrace));
+            Assert.Contains(lines, l => l.Contains("\tE\tboom => File: " + thisFile + ", line: "));
+            Assert.Contains(lines, l => l.Contains("\tE\t" + caught.StackTrace + " => File: " + thisFile + ", line: "));
         }
 
         [Fact]
