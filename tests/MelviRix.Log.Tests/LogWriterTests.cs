@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -78,7 +79,7 @@ namespace MelviRix.Log.Tests
             foreach (string expected in new[] { "E\tentry Error", "I\tentry Information", "F\tentry FailureAudit", "S\tentry SuccessAudit", "W\tentry Warning" })
             {
                 string pattern = string.Format(@"^{0} \d\d:\d\d:\d\d\.\d{{3}}\t\[{1}\]\t{2}( => .*)?$", Today, threadId, expected);
-                Assert.Contains(lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, pattern));
+                Assert.Contains(lines, l => Regex.IsMatch(l, pattern));
             }
         }
 
@@ -147,6 +148,7 @@ namespace MelviRix.Log.Tests
             string[] lines = WaitForLine(file, "\tI\twithout call site");
             string callSite = string.Format(" => File: {0}, line: {1}", here.GetFileName(), here.GetFileLineNumber() + 2);
             Assert.Contains(lines, l => l.EndsWith("\tE\twith call site" + callSite));
+            Assert.Contains(lines, l => l.EndsWith("\tI\twithout call site"));
         }
 
         [Fact]
