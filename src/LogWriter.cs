@@ -96,7 +96,7 @@ namespace MelviRix.Log
                     forceFlushEvent = new ManualResetEvent(false);
                     // Directory creation below runs after the task starts, and SetPath must be
                     // called before first access for logDir to apply here.
-                    taskFlush = Task.Factory.StartNew(() => instance.FlushLog(ctsFlush.Token), ctsFlush.Token);
+                    taskFlush = Task.Factory.StartNew(() => instance.FlushLog(ctsFlush.Token));
 
                     // logDir 경로 생성
                     try
