@@ -67,6 +67,7 @@ namespace MelviRix.Log
         #region private list
 
         private static LogWriter instance;
+        private static readonly object instanceLock = new object();
         private static Queue<Log> logQueue;
 
         #endregion
@@ -77,38 +78,40 @@ namespace MelviRix.Log
         {
             get
             {
-                // The null check is not locked, so two threads racing on first access can each
-                // build an instance and reset the queue.
-                if (instance == null)
+                // Locked, so threads racing on first access build one instance and one queue.
+                lock (instanceLock)
                 {
-                    instance = new LogWriter();
-                    logQueue = new Queue<Log>();
-
-                    // GetEntryAssembly is null when the entry point is unmanaged, so this line
-                    // throws in that case.
-                    string progName = Assembly.GetEntryAssembly().GetName().Name;
-                    Version progVerion = Assembly.GetEntryAssembly().GetName().Version;
-                    // Queued before the flush task exists; it is written on the first flush.
-                    instance.WriteToLog(EventLogEntryType.Information, string.Format("Log created for Application:{0}, Version:{1}", progName, progVerion));
-
-                    // 로그 쓰기 쓰레드 시작
-                    ctsFlush = new CancellationTokenSource();
-                    forceFlushEvent = new ManualResetEvent(false);
-                    // Directory creation below runs after the task starts, and SetPath must be
-                    // called before first access for logDir to apply here.
-                    taskFlush = Task.Factory.StartNew(() => instance.FlushLog(ctsFlush.Token));
-
-                    // logDir 경로 생성
-                    try
+                    if (instance == null)
                     {
-                        if (!Directory.Exists(logDir))
+                        instance = new LogWriter();
+                        logQueue = new Queue<Log>();
+
+                        // GetEntryAssembly is null when the entry point is unmanaged, so this line
+                        // throws in that case.
+                        string progName = Assembly.GetEntryAssembly().GetName().Name;
+                        Version progVerion = Assembly.GetEntryAssembly().GetName().Version;
+                        // Queued before the flush task exists; it is written on the first flush.
+                        instance.WriteToLog(EventLogEntryType.Information, string.Format("Log created for Application:{0}, Version:{1}", progName, progVerion));
+
+                        // 로그 쓰기 쓰레드 시작
+                        ctsFlush = new CancellationTokenSource();
+                        forceFlushEvent = new ManualResetEvent(false);
+                        // Directory creation below runs after the task starts, and SetPath must be
+                        // called before first access for logDir to apply here.
+                        taskFlush = Task.Factory.StartNew(() => instance.FlushLog(ctsFlush.Token));
+
+                        // logDir 경로 생성
+                        try
                         {
-                            Directory.CreateDirectory(logDir);
+                            if (!Directory.Exists(logDir))
+                            {
+                                Directory.CreateDirectory(logDir);
+                            }
                         }
-                    }
-                    catch (Exception e)
-                    {
-                        Console.WriteLine(e.Message);
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e.Message);
+                        }
                     }
                 }
 

@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MelviRix.Log.Tests
@@ -185,6 +188,31 @@ namespace MelviRix.Log.Tests
             string[] lines = WaitForLine(file, "second");
             Assert.Equal(2, appended.Count);
             Assert.All(appended, message => Assert.Contains(message, lines));
+        }
+
+        [Fact]
+        public void Instance_FirstAccessFromManyThreads_CreatesOneWriter()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName + "/";
+
+            // Each new copy of the library has statics of its own, so eight threads race on the
+            // first access to its Instance.
+            for (int copy = 0; copy < 10; copy++)
+            {
+                Type writerType = new AssemblyLoadContext(null).LoadFromAssemblyPath(typeof(LogWriter).Assembly.Location).GetType(typeof(LogWriter).FullName);
+                writerType.GetMethod("SetPath").Invoke(null, new object[] { folder, "Log.txt" });
+                PropertyInfo instance = writerType.GetProperty("Instance");
+                Barrier barrier = new Barrier(8);
+                Task.WaitAll(Enumerable.Range(0, 8).Select(i => Task.Factory.StartNew(() =>
+                {
+                    barrier.SignalAndWait();
+                    return instance.GetValue(null);
+                }, TaskCreationOptions.LongRunning)).ToArray());
+                ((dynamic)instance.GetValue(null)).FinalizeLog();
+            }
+
+            string[] lines = SplitLines(File.ReadAllText(folder + Today + "_Log.txt"));
+            Assert.Equal(10, lines.Count(l => l.Contains("\tLog created for Application:")));
         }
 
         /// <summary>
