@@ -93,13 +93,6 @@ namespace MelviRix.Log
                         // Queued before the flush task exists; it is written on the first flush.
                         instance.WriteToLog(EventLogEntryType.Information, string.Format("Log created for Application:{0}, Version:{1}", progName, progVerion));
 
-                        // 로그 쓰기 쓰레드 시작
-                        ctsFlush = new CancellationTokenSource();
-                        forceFlushEvent = new ManualResetEvent(false);
-                        // Directory creation below runs after the task starts, and SetPath must be
-                        // called before first access for logDir to apply here.
-                        taskFlush = Task.Factory.StartNew(() => instance.FlushLog(ctsFlush.Token));
-
                         // logDir 경로 생성
                         try
                         {
@@ -112,6 +105,13 @@ namespace MelviRix.Log
                         {
                             Console.WriteLine(e.Message);
                         }
+
+                        // 로그 쓰기 쓰레드 시작
+                        ctsFlush = new CancellationTokenSource();
+                        forceFlushEvent = new ManualResetEvent(false);
+                        // The folder is created above, before the task's first pass can write, and
+                        // SetPath must be called before first access for logDir to apply there.
+                        taskFlush = Task.Factory.StartNew(() => instance.FlushLog(ctsFlush.Token));
                     }
                 }
 
