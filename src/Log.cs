@@ -123,17 +123,17 @@ namespace MelviRix.Log
         }
 
         /// <summary>
-        /// Reads the first frame from 3 on (above this method, the constructor and
-        /// LogWriter.WriteToLog) whose method is not LogWriter's own, so calls through
-        /// WriteToLog(Exception) or WriteDebugLog report their caller too.
+        /// Reads the first frame from 2 on (above this method and the constructor) whose method
+        /// is not LogWriter's own, so calls through WriteToLog, WriteToLog(Exception) or
+        /// WriteDebugLog report their caller, and so does a Log made directly.
         /// </summary>
         [Conditional("DEBUG")]
         private void GetCodeLineAndFileName(ref String fileName, ref int lineNo)
         {
             // 라인번호, 화일이름 불러오기
             StackTrace st = new StackTrace(true);
-            StackFrame sf = st.GetFrame(3);
-            for (int i = 4; sf.GetMethod().DeclaringType == typeof(LogWriter); i++) sf = st.GetFrame(i);
+            StackFrame sf = st.GetFrame(2);
+            for (int i = 3; sf.GetMethod().DeclaringType == typeof(LogWriter); i++) sf = st.GetFrame(i);
             
             // GetFileName returns null when no debug symbols are available; GetMessage then leaves
             // the call site off.
