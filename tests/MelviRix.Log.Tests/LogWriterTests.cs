@@ -196,7 +196,7 @@ namespace MelviRix.Log.Tests
             string folder = Directory.CreateTempSubdirectory().FullName + "/";
 
             // Each new copy of the library has statics of its own, so eight threads race on the
-            // first access to its Instance.
+            // first access to its Instance, and FinalizeLog follows at once.
             for (int copy = 0; copy < 10; copy++)
             {
                 Type writerType = new AssemblyLoadContext(null).LoadFromAssemblyPath(typeof(LogWriter).Assembly.Location).GetType(typeof(LogWriter).FullName);
