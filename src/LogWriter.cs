@@ -89,9 +89,9 @@ namespace MelviRix.Log
                         // GetEntryAssembly is null when the entry point is unmanaged, so this line
                         // throws in that case.
                         string progName = Assembly.GetEntryAssembly().GetName().Name;
-                        Version progVerion = Assembly.GetEntryAssembly().GetName().Version;
+                        Version progVersion = Assembly.GetEntryAssembly().GetName().Version;
                         // Queued before the flush task exists; it is written on the first flush.
-                        instance.WriteToLog(EventLogEntryType.Information, string.Format("Log created for Application:{0}, Version:{1}", progName, progVerion));
+                        instance.WriteToLog(EventLogEntryType.Information, string.Format("Log created for Application:{0}, Version:{1}", progName, progVersion));
 
                         // logDir 경로 생성
                         try
