@@ -269,8 +269,7 @@ namespace MelviRix.Log
             while (logQueue.Count > 0)
             {
                 Log l = logQueue.Dequeue();
-                string strLog = l.GetMessage();
-                logs.Add(strLog);
+                logs.Add(l.GetMessage());
                 // The path comes from the first entry's date, so a batch that spans midnight goes
                 // entirely into the earlier day's file.
                 if (string.IsNullOrEmpty(logPath))
